@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using System.Configuration;
 namespace AzureContextInfo
 {
     class Program
@@ -14,7 +15,7 @@ namespace AzureContextInfo
         static void Main(string[] args)
         {
 
-           var connStringBuilder = new SqlConnectionStringBuilder();
+           var connStringBuilder = new SqlConnectionStringBuilder(ConfigurationManager.ConnectionStrings["SQLAzure"].ConnectionString);
             using (conn = new SqlConnection(connStringBuilder.ToString()))
             {
                 conn.StateChange += new StateChangeEventHandler(OnConnectionStateChange);

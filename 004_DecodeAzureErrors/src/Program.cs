@@ -1,5 +1,6 @@
 using System;
 using System.Data.SqlClient;
+using System.Configuration;
 using System.Text.RegularExpressions;
 
 
@@ -9,7 +10,17 @@ namespace DecodeAzureErrors
     {
         static void Main(string[] args)
         {
-
+            using (var conn = new SqlConnection(ConfigurationManager.ConnectionStrings["SQLAzure"].ConnectionString))
+            {
+                try
+                {
+                    conn.Open();
+                }
+                catch (SqlException ex)
+                {
+                    GetSqlErrors(ex);
+                }
+            }
         }
 
 

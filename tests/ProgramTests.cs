@@ -1,0 +1,73 @@
+using System.Text.RegularExpressions;
+using Xunit;
+
+namespace AppFabricDemo.Tests
+{
+    public class ProgramTests
+    {
+        const string Query002 = "SELECT Color FROM Source WHERE Id = @CompanyId";
+
+        [Fact]
+        public void ConnectionMgmtRunsItsQuery()
+        {
+            using (var standIn = new Run(Run.Script))
+            {
+                Assert.Equal(0, Run.Program("002_AzureConnectionMgmt", "AzureConnectionMgmt.dll").Code);
+                Assert.Contains(Query002, standIn.Log);
+            }
+        }
+
+        [Fact]
+        public void ConnectionMgmtRetriesBusyUntilConnectionRetrysIsReached()
+        {
+            using (new Run("--busy 1 " + Run.Script))
+                Assert.Equal(0, Run.Program("002_AzureConnectionMgmt", "AzureConnectionMgmt.dll").Code);
+
+            using (var standIn = new Run("--busy 2 " + Run.Script))
+            {
+                var run = Run.Program("002_AzureConnectionMgmt", "AzureConnectionMgmt.dll");
+                Assert.NotEqual(0, run.Code);
+                Assert.Contains("The service is currently busy", run.Output);
+                Assert.DoesNotContain(Query002, standIn.Log);
+            }
+        }
+
+        [Fact]
+        public void ConnectionMgmtThrowsANonTransientErrorAtOnce()
+        {
+            using (var standIn = new Run(""))
+            {
+                var run = Run.Program("002_AzureConnectionMgmt", "AzureConnectionMgmt.dll");
+                Assert.NotEqual(0, run.Code);
+                Assert.Contains("no such table: Source", run.Output);
+                Assert.Single(Regex.Matches(standIn.Log, Query002));
+            }
+        }
+
+        [Fact]
+        public void ContextInfoCachesTheSessionOnOpen()
+        {
+            using (new Run(""))
+            {
+                var run = Run.Program("003_AzureContextInfo", "AzureContextInfo.dll");
+                Assert.Equal(0, run.Code);
+                Assert.Equal("Connection is open...\nConnection is closed...\n", run.Output);
+            }
+        }
+
+        [Fact]
+        public void DecodeAzureErrorsDecodesTheThrottlingCode()
+        {
+            using (new Run("--busy 1 --code 4098"))
+            {
+                var run = Run.Program("004_DecodeAzureErrors", "DecodeAzureErrors.dll");
+                Assert.Equal(0, run.Code);
+                Assert.Equal("Throttling mode : Reject all writes\nResource code: Mildy used CPU\n", run.Output);
+            }
+
+            using (new Run("--busy 1"))
+                Assert.Equal("Unable to get the throttling error code out of the error message.\n",
+                    Run.Program("004_DecodeAzureErrors", "DecodeAzureErrors.dll").Output);
+        }
+    }
+}
