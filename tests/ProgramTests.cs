@@ -69,5 +69,31 @@ namespace AppFabricDemo.Tests
                 Assert.Equal("Unable to get the throttling error code out of the error message.\n",
                     Run.Program("004_DecodeAzureErrors", "DecodeAzureErrors.dll").Output);
         }
+
+        [Fact]
+        public void ConnectionManagementWithPolicyObjectRetriesABusyLogin()
+        {
+            using (var standIn = new Run("--busy 1"))
+            {
+                var run = Run.Program("005_ConnectionManagementWithPolicyOb", "ConnectionManagementWithPolicyObject.dll");
+                Assert.Equal(0, run.Code);
+                Assert.Single(Regex.Matches(run.Output, "Retry - Count:"));
+                Assert.Contains("Retry - Count:1, Delay:00:00:01, Exception:System.Data.SqlClient.SqlException", run.Output);
+                Assert.Contains("from sys.objects where name = 'Application'", standIn.Log);
+            }
+        }
+
+        [Fact]
+        public void ConnectionMgmtWithLibraryWaitsLongerOnEachRetry()
+        {
+            using (var standIn = new Run("--busy 2"))
+            {
+                var run = Run.Program("006_ConnectionMgmtWithLibrary", "ConnectionMgmtWithLibrary.dll");
+                Assert.Equal(0, run.Code);
+                Assert.Contains("Retry - Count:1, Delay:00:00:01,", run.Output);
+                Assert.Contains("Retry - Count:2, Delay:00:00:03,", run.Output);
+                Assert.Contains("from sys.objects where name = 'Application'", standIn.Log);
+            }
+        }
     }
 }
