@@ -1,4 +1,5 @@
 using System.Text.RegularExpressions;
+using System.Linq;
 using Xunit;
 
 namespace AppFabricDemo.Tests
@@ -93,6 +94,23 @@ namespace AppFabricDemo.Tests
                 Assert.Contains("Retry - Count:1, Delay:00:00:01,", run.Output);
                 Assert.Contains("Retry - Count:2, Delay:00:00:03,", run.Output);
                 Assert.Contains("from sys.objects where name = 'Application'", standIn.Log);
+            }
+        }
+
+        [Fact]
+        public void SimpleLookupDemo1FindsTheTripsOfAMarket()
+        {
+            using (new Run(Run.Script))
+            {
+                var run = Run.Program("007_SimpleLookupDemo1", "SimpleLookupDemo1.dll", "20101201CCHI  APHX\n20101201AORD  APHX\n20101201CPHX  ALAX\n\n");
+                Assert.Equal(0, run.Code);
+                string[] answers = run.Output.Split("Enter market query").Skip(1).ToArray();
+                Assert.Equal(4, answers.Length);
+                Assert.Contains("OriginAirport: MDW", answers[0]);
+                Assert.Contains("3 record(s) found.", answers[0]);
+                Assert.DoesNotContain("OriginAirport: MDW", answers[1]);
+                Assert.Contains("2 record(s) found.", answers[1]);
+                Assert.Contains("No results found.", answers[2]);
             }
         }
     }

@@ -16,7 +16,7 @@ namespace SimpleLookupDemo1
         static void Main(string[] args)
         {
             AirportCity ac = new AirportCity();
-            ac.LoadCityCodeData(@"..\..\AirportCityCodes.txt");
+            ac.LoadCityCodeData(@"../../AirportCityCodes.txt");
 
             // Values go in as parameters rather than being spliced into the SQL text, so user
             // input never becomes part of the statement.

@@ -187,7 +187,7 @@ namespace SqlServerStandIn
             {
                 try
                 {
-                    Match create = Regex.Match(sql, @"^\s*CREATE\s+PROC(?:EDURE)?\s+(\w+)(.*?)\bAS\b(.*)$", RegexOptions.Singleline | RegexOptions.IgnoreCase);
+                    Match create = Regex.Match(sql, @"^(?:\s*--[^\n]*)*\s*CREATE\s+PROC(?:EDURE)?\s+(\w+)(.*?)\bAS\b(.*)$", RegexOptions.Singleline | RegexOptions.IgnoreCase);
                     Match exec = Regex.Match(sql, @"^\s*EXEC(?:UTE)?\s+(\w+)(.*)$", RegexOptions.Singleline | RegexOptions.IgnoreCase);
                     if (create.Success)
                     {
