@@ -113,5 +113,27 @@ namespace AppFabricDemo.Tests
                 Assert.Contains("No results found.", answers[2]);
             }
         }
+
+        [Fact]
+        public void SimpleLookupDemo2ReadsTheDatabaseOnceThenTheCacheByTags()
+        {
+            using (var standIn = new Run(Run.Script))
+            {
+                var run = Run.Program("008_SimpleLookupDemo2", "SimpleLookupDemo2.dll", "20101201CCHI  APHX\n20101201CCHI  APHX\n20101201AORD  APHX\n20101201CPHX  ALAX\n\n");
+                Assert.Equal(0, run.Code);
+                string[] answers = run.Output.Split("Enter market query").Skip(1).ToArray();
+                Assert.Equal(5, answers.Length);
+                Assert.Contains("Cache miss.", answers[0]);
+                Assert.Contains("Total Write Cache time", answers[0]);
+                Assert.Contains("3 record(s) found.", answers[0]);
+                Assert.Contains("Cache hit.", answers[1]);
+                Assert.Equal(answers[0].Split("Object returned").Skip(1).Select(t => t.Split("Total")[0]), answers[1].Split("Object returned").Skip(1).Select(t => t.Split("Total")[0]));
+                Assert.Contains("Cache hit.", answers[2]);
+                Assert.DoesNotContain("OriginAirport: MDW", answers[2]);
+                Assert.Contains("2 record(s) found.", answers[2]);
+                Assert.Contains("No results found in DB.", answers[3]);
+                Assert.Equal(2, Regex.Matches(standIn.Log, "EXEC SelectFlightsByMarket").Count);
+            }
+        }
     }
 }

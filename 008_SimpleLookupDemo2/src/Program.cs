@@ -32,7 +32,7 @@ namespace SimpleLookupDemo2
             AirportCity _airportCity = new AirportCity();
             
             //If the file path is updated, the file needs to go with it - this is not built into the assembly as a resource
-            _airportCity.LoadCityCodeData(@"..\..\AirportCityCodes.txt");
+            _airportCity.LoadCityCodeData(@"../../AirportCityCodes.txt");
 
             List<Trip> tripList = new List<Trip>();
             IEnumerable<KeyValuePair<string, object>> tripsSelected;
