@@ -60,8 +60,8 @@ namespace Microsoft.ApplicationServer.Caching
     /// <summary>Named regions, each holding items by key with the tags they were put with.</summary>
     public class DataCache
     {
-        readonly Dictionary<string, Dictionary<string, KeyValuePair<object, DataCacheTag[]>>> _regions =
-            new Dictionary<string, Dictionary<string, KeyValuePair<object, DataCacheTag[]>>>();
+        readonly Dictionary<string, Dictionary<string, (object Value, DataCacheTag[] Tags)>> _regions =
+            new Dictionary<string, Dictionary<string, (object Value, DataCacheTag[] Tags)>>();
 
         public IEnumerable<string> GetSystemRegions()
         {
@@ -70,7 +70,7 @@ namespace Microsoft.ApplicationServer.Caching
 
         public bool CreateRegion(string region)
         {
-            return _regions.TryAdd(region, new Dictionary<string, KeyValuePair<object, DataCacheTag[]>>());
+            return _regions.TryAdd(region, new Dictionary<string, (object Value, DataCacheTag[] Tags)>());
         }
 
         public bool RemoveRegion(string region)
@@ -83,7 +83,7 @@ namespace Microsoft.ApplicationServer.Caching
         {
             if (!_regions.ContainsKey(region))
                 throw new DataCacheException("Region " + region + " does not exist.");
-            _regions[region][key] = new KeyValuePair<object, DataCacheTag[]>(value, tags.ToArray());
+            _regions[region][key] = (value, tags.ToArray());
         }
 
         /// <summary>The items of the region that carry every tag given; none where the region does not exist.</summary>
@@ -91,8 +91,8 @@ namespace Microsoft.ApplicationServer.Caching
         {
             if (!_regions.ContainsKey(region))
                 return new List<KeyValuePair<string, object>>();
-            return _regions[region].Where(item => tags.All(item.Value.Value.Contains))
-                .Select(item => new KeyValuePair<string, object>(item.Key, item.Value.Key)).ToList();
+            return _regions[region].Where(item => tags.All(item.Value.Tags.Contains))
+                .Select(item => new KeyValuePair<string, object>(item.Key, item.Value.Value)).ToList();
         }
     }
 }

@@ -177,7 +177,7 @@ namespace Microsoft.Practices.EnterpriseLibrary.WindowsAzure.TransientFaultHandl
 
         public void Open()
         {
-            _retryPolicy.ExecuteAction(() => Current.Open());
+            Current.OpenWithRetry(_retryPolicy);
         }
 
         /// <summary>Runs the command on this connection under the given policy; T is IDataReader.</summary>
