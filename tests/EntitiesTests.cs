@@ -8,19 +8,21 @@ namespace AppFabricDemo.Tests
 {
     public class EntitiesTests
     {
-        static void LoadCities()
+        static string LoadCities()
         {
             string path = Path.GetTempFileName();
-            File.WriteAllLines(path, new[] { "ORD CHI", "MDW CHI", "PHX PHX" });
+            File.WriteAllLines(path, new[] { "CHI ORD", "CHI MDW", "PHX PHX" });
             new AirportCity().LoadCityCodeData(path);
+            return path;
         }
 
         [Fact]
-        public void LoadCityCodeDataKeysTheAirport()
+        public void LoadCityCodeDataKeysTheAirportAndClosesTheFile()
         {
-            LoadCities();
+            string path = LoadCities();
             Assert.Equal(3, AirportCity.CITYCODE.Count);
             Assert.Equal("CHI", AirportCity.CITYCODE["MDW"]);
+            new FileStream(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
 
         [Fact]

@@ -102,10 +102,12 @@ namespace AppFabricDemo.Tests
         {
             using (new Run(Run.Script))
             {
-                var run = Run.Program("007_SimpleLookupDemo1", "SimpleLookupDemo1.dll", "20101201CCHI  APHX\n20101201AORD  APHX\n20101201CPHX  ALAX\n\n");
+                var run = Run.Program("007_SimpleLookupDemo1", "SimpleLookupDemo1.dll", "2010\n20101201CCHI  APHX\n20101201AORD  APHX\n20101201CPHX  ALAX\n\n");
                 Assert.Equal(0, run.Code);
                 string[] answers = run.Output.Split("Enter market query").Skip(1).ToArray();
-                Assert.Equal(4, answers.Length);
+                Assert.Equal(5, answers.Length);
+                Assert.Contains("A market query needs 18 characters.", answers[0]);
+                answers = answers.Skip(1).ToArray();
                 Assert.Contains("OriginAirport: MDW", answers[0]);
                 Assert.Contains("3 record(s) found.", answers[0]);
                 Assert.DoesNotContain("OriginAirport: MDW", answers[1]);
@@ -119,10 +121,12 @@ namespace AppFabricDemo.Tests
         {
             using (var standIn = new Run(Run.Script))
             {
-                var run = Run.Program("008_SimpleLookupDemo2", "SimpleLookupDemo2.dll", "20101201CCHI  APHX\n20101201CCHI  APHX\n20101201AORD  APHX\n20101201CPHX  ALAX\n\n");
+                var run = Run.Program("008_SimpleLookupDemo2", "SimpleLookupDemo2.dll", "2010\n20101201CCHI  APHX\n20101201CCHI  APHX\n20101201AORD  APHX\n20101201CPHX  ALAX\n\n");
                 Assert.Equal(0, run.Code);
                 string[] answers = run.Output.Split("Enter market query").Skip(1).ToArray();
-                Assert.Equal(5, answers.Length);
+                Assert.Equal(6, answers.Length);
+                Assert.Contains("A market query needs 18 characters.", answers[0]);
+                answers = answers.Skip(1).ToArray();
                 Assert.Contains("Cache miss.", answers[0]);
                 Assert.Contains("Total Write Cache time", answers[0]);
                 Assert.Contains("3 record(s) found.", answers[0]);

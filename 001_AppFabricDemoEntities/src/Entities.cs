@@ -300,17 +300,19 @@ namespace AppFabricDemo.Entities
             string cityCode;
             string airportCode;
 
-            StreamReader reader = File.OpenText(PathToCityCodeData);
-            string line;
-            while ((line = reader.ReadLine()) != null)
+            using (StreamReader reader = File.OpenText(PathToCityCodeData))
             {
-                cityCode = line.Substring(0, 3);
-                airportCode = line.Substring(4, 3);
+                string line;
+                while ((line = reader.ReadLine()) != null)
+                {
+                    cityCode = line.Substring(0, 3);
+                    airportCode = line.Substring(4, 3);
 
-                // The key is the first 3 characters of the line and the value is characters 4-6,
-                // so every line must be at least 7 characters long. A key that appears twice makes
-                // Add throw ArgumentException and stops the load part way.
-                CITYCODE.Add(cityCode, airportCode);
+                    // Each line is the city code, a space and the airport code, so it must be at
+                    // least 7 characters long. The airport is the key; an airport that appears twice
+                    // makes Add throw ArgumentException and stops the load part way.
+                    CITYCODE.Add(airportCode, cityCode);
+                }
             }
         }
     }

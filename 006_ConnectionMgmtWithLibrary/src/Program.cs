@@ -47,6 +47,7 @@ namespace ConnectionMgmtWithLibrary
                 }
                 catch (Exception ex)
                 {
+                    throw;
                 }
             }
         }

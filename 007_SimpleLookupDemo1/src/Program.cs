@@ -38,10 +38,14 @@ namespace SimpleLookupDemo1
                 // Empty or whitespace-only input is the only way to exit the loop.
                 if (string.IsNullOrWhiteSpace(userQuery))
                     return;
+                if (userQuery.Length < 18)
+                {
+                    Console.WriteLine("A market query needs 18 characters.");
+                    continue;
+                }
 
                 // Fixed-width input: date 0-7, departure type 8, departure code 9-13 (five chars),
-                // arrival type 14, arrival code 15-17. Input shorter than 18 characters throws
-                // ArgumentOutOfRangeException here and ends the program.
+                // arrival type 14, arrival code 15-17.
                 marketDate = userQuery.Substring(0, 8);  // srdepdate
                 depType = userQuery.Substring(8, 1);     // srdeptype
                 depCode = userQuery.Substring(9, 5);     // srdeptersource
@@ -58,12 +62,14 @@ namespace SimpleLookupDemo1
                 database.AddInParameter(command, "@depCode", DbType.String, depCode);
                 database.AddInParameter(command, "@arrType", DbType.String, arrType);
                 database.AddInParameter(command, "@arrCode", DbType.String, arrCode);
-                IDataReader data = database.ExecuteReader(command);
-                while (data.Read())
+                using (IDataReader data = database.ExecuteReader(command))
                 {
-                    Trip t = new Trip(data);
-                    trips.Add(t);
-                    Console.WriteLine(string.Format("Object returned: \r\n{0}", t));
+                    while (data.Read())
+                    {
+                        Trip t = new Trip(data);
+                        trips.Add(t);
+                        Console.WriteLine(string.Format("Object returned: \r\n{0}", t));
+                    }
                 }
                 time.Stop();
 

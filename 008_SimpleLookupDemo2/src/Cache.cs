@@ -140,7 +140,9 @@ namespace SimpleLookupDemo2
             }
 
 
-            // Query the cache using the region name and collection of tags
+            // Query the cache using the region name and collection of tags; a region that was
+            // removed or never created is created empty first, so the query is a miss.
+            createRegion(tripDate);
             mytrips = DefaultCache.GetObjectsByAllTags(tagList, tripDate);
 
             return mytrips;

@@ -54,12 +54,17 @@ namespace SimpleLookupDemo2
                 // The input uses fixed positions and needs at least 18 characters. Characters 0-7
                 // are the date (yyyyMMdd), 8 is the origin indicator, 9-13 are the origin code
                 // padded to five, 14 is the destination indicator, and 15-17 are the destination
-                // code. Shorter input makes Substring throw.
+                // code. Shorter input is refused and asked for again.
                 Console.Write("\r\nEnter market query [20101201CCHI  APHX]: ");
                 string userMarket = Console.ReadLine();
                 // An empty or whitespace-only line ends the loop.
                 if (string.IsNullOrWhiteSpace(userMarket) == true)
                     break;
+                if (userMarket.Length < 18)
+                {
+                    Console.WriteLine("A market query needs 18 characters.");
+                    continue;
+                }
 
                 string day, originIndicator, originCode, destinationIndicator, destinationCode;
 

@@ -86,11 +86,11 @@ namespace Microsoft.ApplicationServer.Caching
             _regions[region][key] = (value, tags.ToArray());
         }
 
-        /// <summary>The items of the region that carry every tag given; none where the region does not exist.</summary>
+        /// <summary>The items of the region that carry every tag given.</summary>
         public IEnumerable<KeyValuePair<string, object>> GetObjectsByAllTags(IEnumerable<DataCacheTag> tags, string region)
         {
             if (!_regions.ContainsKey(region))
-                return new List<KeyValuePair<string, object>>();
+                throw new DataCacheException("Region " + region + " does not exist.");
             return _regions[region].Where(item => tags.All(item.Value.Tags.Contains))
                 .Select(item => new KeyValuePair<string, object>(item.Key, item.Value.Value)).ToList();
         }
