@@ -97,6 +97,15 @@ namespace AppFabricDemo.Tests
             }
         }
 
+        /// <summary>What a lookup program printed after each prompt, once the short query that leads its input is refused.</summary>
+        static string[] AnswersAfterShortQuery(string output, int prompts)
+        {
+            string[] answers = output.Split("Enter market query").Skip(1).ToArray();
+            Assert.Equal(prompts + 1, answers.Length);
+            Assert.Contains("A market query needs 18 characters.", answers[0]);
+            return answers.Skip(1).ToArray();
+        }
+
         [Fact]
         public void SimpleLookupDemo1FindsTheTripsOfAMarket()
         {
@@ -104,10 +113,7 @@ namespace AppFabricDemo.Tests
             {
                 var run = Run.Program("007_SimpleLookupDemo1", "SimpleLookupDemo1.dll", "2010\n20101201CCHI  APHX\n20101201AORD  APHX\n20101201CPHX  ALAX\n\n");
                 Assert.Equal(0, run.Code);
-                string[] answers = run.Output.Split("Enter market query").Skip(1).ToArray();
-                Assert.Equal(5, answers.Length);
-                Assert.Contains("A market query needs 18 characters.", answers[0]);
-                answers = answers.Skip(1).ToArray();
+                string[] answers = AnswersAfterShortQuery(run.Output, 4);
                 Assert.Contains("OriginAirport: MDW", answers[0]);
                 Assert.Contains("3 record(s) found.", answers[0]);
                 Assert.DoesNotContain("OriginAirport: MDW", answers[1]);
@@ -123,10 +129,7 @@ namespace AppFabricDemo.Tests
             {
                 var run = Run.Program("008_SimpleLookupDemo2", "SimpleLookupDemo2.dll", "2010\n20101201CCHI  APHX\n20101201CCHI  APHX\n20101201AORD  APHX\n20101201CPHX  ALAX\n\n");
                 Assert.Equal(0, run.Code);
-                string[] answers = run.Output.Split("Enter market query").Skip(1).ToArray();
-                Assert.Equal(6, answers.Length);
-                Assert.Contains("A market query needs 18 characters.", answers[0]);
-                answers = answers.Skip(1).ToArray();
+                string[] answers = AnswersAfterShortQuery(run.Output, 5);
                 Assert.Contains("Cache miss.", answers[0]);
                 Assert.Contains("Total Write Cache time", answers[0]);
                 Assert.Contains("3 record(s) found.", answers[0]);
