@@ -45,7 +45,7 @@ namespace ConnectionMgmtWithLibrary
                         }
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                     throw;
                 }

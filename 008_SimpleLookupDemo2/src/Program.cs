@@ -153,10 +153,9 @@ namespace SimpleLookupDemo2
 
                     foreach (KeyValuePair<string, object> kvp in tripsSelected)
                     {
-                        object o = (object)kvp.Value;
                         // Only Trip objects are stored under these tags, so the cast assumes every
                         // value is a Trip.
-                        Trip aTrip = (Trip)o;
+                        Trip aTrip = (Trip)kvp.Value;
 
                         Console.WriteLine(string.Format("Object returned: \r\n{0}", aTrip.ToString()));
                     }
