@@ -13,7 +13,7 @@ namespace AppFabricDemo.Tests
         {
             using (var standIn = new Run(Run.Script))
             {
-                Assert.Equal(0, Run.Program("002_AzureConnectionMgmt", "AzureConnectionMgmt.dll").Code);
+                Assert.Equal(0, Run.Program("AzureConnectionMgmt", "AzureConnectionMgmt.dll").Code);
                 Assert.Contains(Query002, standIn.Log);
             }
         }
@@ -22,11 +22,11 @@ namespace AppFabricDemo.Tests
         public void ConnectionMgmtRetriesBusyUntilConnectionRetrysIsReached()
         {
             using (new Run("--busy 1 " + Run.Script))
-                Assert.Equal(0, Run.Program("002_AzureConnectionMgmt", "AzureConnectionMgmt.dll").Code);
+                Assert.Equal(0, Run.Program("AzureConnectionMgmt", "AzureConnectionMgmt.dll").Code);
 
             using (var standIn = new Run("--busy 2 " + Run.Script))
             {
-                var run = Run.Program("002_AzureConnectionMgmt", "AzureConnectionMgmt.dll");
+                var run = Run.Program("AzureConnectionMgmt", "AzureConnectionMgmt.dll");
                 Assert.NotEqual(0, run.Code);
                 Assert.Contains("The service is currently busy", run.Output);
                 Assert.DoesNotContain(Query002, standIn.Log);
@@ -38,7 +38,7 @@ namespace AppFabricDemo.Tests
         {
             using (var standIn = new Run(""))
             {
-                var run = Run.Program("002_AzureConnectionMgmt", "AzureConnectionMgmt.dll");
+                var run = Run.Program("AzureConnectionMgmt", "AzureConnectionMgmt.dll");
                 Assert.NotEqual(0, run.Code);
                 Assert.Contains("no such table: Source", run.Output);
                 Assert.Single(Regex.Matches(standIn.Log, Query002));
@@ -50,7 +50,7 @@ namespace AppFabricDemo.Tests
         {
             using (new Run(""))
             {
-                var run = Run.Program("003_AzureContextInfo", "AzureContextInfo.dll");
+                var run = Run.Program("AzureContextInfo", "AzureContextInfo.dll");
                 Assert.Equal(0, run.Code);
                 Assert.Equal("Connection is open...\nConnection is closed...\n", run.Output);
             }
@@ -61,14 +61,14 @@ namespace AppFabricDemo.Tests
         {
             using (new Run("--busy 1 --code 4098"))
             {
-                var run = Run.Program("004_DecodeAzureErrors", "DecodeAzureErrors.dll");
+                var run = Run.Program("DecodeAzureErrors", "DecodeAzureErrors.dll");
                 Assert.Equal(0, run.Code);
                 Assert.Equal("Throttling mode : Reject all writes\nResource code: Mildy used CPU\n", run.Output);
             }
 
             using (new Run("--busy 1"))
                 Assert.Equal("Unable to get the throttling error code out of the error message.\n",
-                    Run.Program("004_DecodeAzureErrors", "DecodeAzureErrors.dll").Output);
+                    Run.Program("DecodeAzureErrors", "DecodeAzureErrors.dll").Output);
         }
 
         [Fact]
@@ -76,7 +76,7 @@ namespace AppFabricDemo.Tests
         {
             using (var standIn = new Run("--busy 1"))
             {
-                var run = Run.Program("005_ConnectionManagementWithPolicyOb", "ConnectionManagementWithPolicyObject.dll");
+                var run = Run.Program("ConnectionManagementWithPolicyObject", "ConnectionManagementWithPolicyObject.dll");
                 Assert.Equal(0, run.Code);
                 Assert.Single(Regex.Matches(run.Output, "Retry - Count:"));
                 Assert.Contains("Retry - Count:1, Delay:00:00:01, Exception:System.Data.SqlClient.SqlException", run.Output);
@@ -89,7 +89,7 @@ namespace AppFabricDemo.Tests
         {
             using (var standIn = new Run("--busy 2"))
             {
-                var run = Run.Program("006_ConnectionMgmtWithLibrary", "ConnectionMgmtWithLibrary.dll");
+                var run = Run.Program("ConnectionMgmtWithLibrary", "ConnectionMgmtWithLibrary.dll");
                 Assert.Equal(0, run.Code);
                 Assert.Contains("Retry - Count:1, Delay:00:00:01,", run.Output);
                 Assert.Contains("Retry - Count:2, Delay:00:00:03,", run.Output);
@@ -111,7 +111,7 @@ namespace AppFabricDemo.Tests
         {
             using (new Run(Run.Script))
             {
-                var run = Run.Program("007_SimpleLookupDemo1", "SimpleLookupDemo1.dll", "2010\n20101201CCHI  APHX\n20101201AORD  APHX\n20101201CPHX  ALAX\n\n");
+                var run = Run.Program("SimpleLookupDemo1", "SimpleLookupDemo1.dll", "2010\n20101201CCHI  APHX\n20101201AORD  APHX\n20101201CPHX  ALAX\n\n");
                 Assert.Equal(0, run.Code);
                 string[] answers = AnswersAfterShortQuery(run.Output, 4);
                 Assert.Contains("OriginAirport: MDW", answers[0]);
@@ -127,7 +127,7 @@ namespace AppFabricDemo.Tests
         {
             using (var standIn = new Run(Run.Script))
             {
-                var run = Run.Program("008_SimpleLookupDemo2", "SimpleLookupDemo2.dll", "2010\n20101201CCHI  APHX\n20101201CCHI  APHX\n20101201AORD  APHX\n20101201CPHX  ALAX\n\n");
+                var run = Run.Program("SimpleLookupDemo2", "SimpleLookupDemo2.dll", "2010\n20101201CCHI  APHX\n20101201CCHI  APHX\n20101201AORD  APHX\n20101201CPHX  ALAX\n\n");
                 Assert.Equal(0, run.Code);
                 string[] answers = AnswersAfterShortQuery(run.Output, 5);
                 Assert.Contains("Cache miss.", answers[0]);
